@@ -1,0 +1,308 @@
+using QuaneRo;
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Threading;
+using ZSmartCardToZXPWrapper;
+namespace Seagull.Pipes
+{
+	internal enum PipeMessageID
+	{
+		Undefined,
+		Shutdown = 256,
+		Encode = 512,
+		EncodeAndShutdown = 513,
+		AddEncoder = 768,
+		DelEncoder = 769,
+		KeepAlive = 770
+	}
+	internal enum PipeErrorCode
+	{
+		NoError = 0,
+		UnknownErrorCode = -1,
+		InvalidPrinterInterface = 200001,
+		ActionNotSupported = 200002,
+		EncodingXMLSyntaxError = 200003,
+		AddEncoderNotEnoughParamenters = 200004,
+		AddEncoderPipeNotCreated = 200005,
+	}
+	abstract class PipeServer
+	{
+		public delegate void OnActivityDelegate();
+		public PipeServer.OnActivityDelegate OnActivity;
+		private bool _connected;
+		public TaggedEventLog _pipeEventLog;
+		private string _pipeName;
+		private NamedPipeServerStream _namedPipeServer;
+		private Thread _serverThread;
+		private AtomicFlag _shutdown;
+		private const int PIPE_IN_BUFFER_SIZE = 2048;
+		private const int PIPE_OUT_BUFFER_SIZE = 1024;
+		protected abstract bool ParseIncomingMessage(PipeMessageHeader messageHeader, byte[] payloadBuffer, PipeMessageHeader replyMessageHeader);
+		protected PipeServer(SeagullLogInterface eventLog, string pipeName)
+		{
+			this._pipeEventLog = new TaggedEventLog(eventLog, pipeName, 50);
+			this._pipeName = pipeName;
+			this._shutdown = new AtomicFlag();
+		}
+		public bool CreateServerPipe()
+		{
+			string callerName = "CreateServerPipe";
+			bool flag = true;
+			this._pipeEventLog.LogInfo("Enter: Pipe: " + this.GetQuotedPipeName(), callerName);
+			try
+			{
+				PipeSecurity pipeSecurity = new PipeSecurity();
+				SecurityIdentifier identity = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
+				PipeAccessRights rights = PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize;
+				PipeAccessRule rule = new PipeAccessRule(identity, rights, AccessControlType.Allow);
+				pipeSecurity.AddAccessRule(rule);
+				PipeAccessRights pipeAccessRights = PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.Delete | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize;
+				PipeAccessRule rule2 = new PipeAccessRule(WindowsIdentity.GetCurrent().Name, pipeAccessRights, AccessControlType.Allow);
+				pipeSecurity.AddAccessRule(rule2);
+				this._namedPipeServer = new NamedPipeServerStream(this._pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 2048, 1024, pipeSecurity);
+			}
+			catch (SystemException ex)
+			{
+				this._pipeEventLog.LogError("NamedPipeServerStream:Exception  " + ex.ToString(), callerName);
+				flag = false;
+			}
+			return flag;
+		}
+		public bool StartProcessMessageThread()
+		{
+			bool result = true;
+			this._serverThread = new Thread(new ParameterizedThreadStart(PipeServer.PipeServerThreadProc));
+			if (!this.IsShutdown())
+			{
+				this._serverThread.Start(this);
+			}
+			return result;
+		}
+		private static void PipeServerThreadProc(object data)
+		{
+			((PipeServer)data).PipeServerRun();
+		}
+		private void PipeServerRun()
+		{
+			string callerName = "PipeServerRun";
+			bool flag = false;
+			try
+			{
+				this._namedPipeServer.WaitForConnection();
+				flag = true;
+			}
+			catch (ObjectDisposedException ex)
+			{
+				if (this.IsShutdown())
+				{
+					this._pipeEventLog.LogInfo("Shutdown detected, exiting.", callerName);
+				}
+				else
+				{
+					this._pipeEventLog.LogError(string.Concat(new string[]
+					{
+						"WaitForConnection:Exception on pipe: ",
+						this.GetQuotedPipeName(),
+						" Exception:",
+						ex.ToString()
+					}), callerName);
+				}
+			}
+			catch (IOException ex2)
+			{
+				this._pipeEventLog.LogError(string.Concat(new string[]
+				{
+					"WaitForConnection: Unable to connect due to IOException on pipe: ",
+					this.GetQuotedPipeName(),
+					" Exception:",
+					ex2.ToString()
+				}), callerName);
+			}
+			catch (SystemException ex3)
+			{
+				this._pipeEventLog.LogError(string.Concat(new string[]
+				{
+					"WaitForConnection:Exception on pipe: ",
+					this.GetQuotedPipeName(),
+					" Exception:",
+					ex3.ToString()
+				}), callerName);
+			}
+			if (flag)
+			{
+				this.ProcessMessages();
+			}
+			this._pipeEventLog.LogInfo("Thread Exit on pipe: " + this.GetQuotedPipeName(), callerName);
+		}
+		private void ProcessMessages()
+		{
+			string callerName = "ProcessMessages";
+			PipeMessageHeader messageHeader = new PipeMessageHeader();
+			byte[] array = new byte[messageHeader.GetRequiredRawBufferLength()];
+			while (!this.IsShutdown() && this._namedPipeServer.IsConnected)
+			{
+				bool flag = true;
+				messageHeader.InvalidateHeader();
+				if (this.ReadFromPipe(ref array) == (long)array.Length)
+				{
+					this.OnActivity();
+					messageHeader.SetFromRawBytes(array);
+				}
+				if (messageHeader.IsValid)
+				{
+					uint payloadSize = messageHeader.PayloadSize;
+					if (payloadSize != 0u)
+					{
+						byte[] array2 = new byte[payloadSize];
+						if ((long)this.ReadFromPipe(ref array2) == (long)((ulong)payloadSize))
+						{
+							PipeMessageHeader pipeMessageHeader = new PipeMessageHeader();
+							pipeMessageHeader.IsValid = true;
+							if (!this.IsShutdown())
+							{
+								flag = this.ParseIncomingMessage(messageHeader, array2, pipeMessageHeader);
+							}
+							if (!this.IsShutdown())
+							{
+								try
+								{
+									this._namedPipeServer.Write(pipeMessageHeader.GetRawBytes(), 0, pipeMessageHeader.GetRequiredRawBufferLength());
+								}
+								catch (ObjectDisposedException ex)
+								{
+									if (this.IsShutdown())
+									{
+										this._pipeEventLog.LogInfo("During Write of reply shutdown detected on pipe: " + this.GetQuotedPipeName() + " exiting.", "ProcessMessages");
+									}
+									else
+									{
+										this._pipeEventLog.LogError("Exception while writing reply message on pipe: " + this.GetQuotedPipeName() + " Exception:" + ex.ToString(), "ProcessMessages");
+									}
+								}
+								catch (IOException ex2)
+								{
+									this._pipeEventLog.LogWarn("Exception while writing reply message on pipe: " + this.GetQuotedPipeName() + "Exception:" + ex2.ToString(), "ProcessMessages");
+								}
+							}
+							if (!flag)
+							{
+								this._namedPipeServer.Flush();
+								this.Shutdown();
+							}
+						}
+						else if (!this.IsShutdown() && this._namedPipeServer.IsConnected)
+						{
+							this._pipeEventLog.LogError("Payload error on: " + this.GetQuotedPipeName() + ". No data received", "ProcessMessages");
+						}
+					}
+				}
+			}
+			if (this._pipeEventLog.IsLogEnabled(OEventLogMaskBit.DetailInfo))
+			{
+				string message = string.Concat(new string[]
+				{
+					"Process Message loop stopped on: ",
+					this.GetQuotedPipeName(),
+					". IsShutdown: ",
+					this.IsShutdown() ? "True" : "False",
+					" IsConnected: ",
+					this._namedPipeServer.IsConnected ? "True" : "False"
+				});
+				this._pipeEventLog.LogInfo(message, "ProcessMessages");
+			}
+		}
+		private int ReadFromPipe(ref byte[] buffer)
+		{
+			string callerName = "ReadFromPipe";
+			int result = 0;
+			try
+			{
+				result = this._namedPipeServer.Read(buffer, 0, buffer.Length);
+			}
+			catch (ObjectDisposedException ex)
+			{
+				if (this.IsShutdown())
+				{
+					this._pipeEventLog.LogInfo("Shutdown detected, exiting.", callerName);
+				}
+				else
+				{
+					this._pipeEventLog.LogError("Exception reading named pipe, on pipe: " + this.GetQuotedPipeName() + " Exception:" + ex.ToString(), callerName);
+				}
+			}
+			catch (SystemException ex2)
+			{
+				this._pipeEventLog.LogError("Exception reading named pipe, on pipe: " + this.GetQuotedPipeName() + " Exception:" + ex2.ToString(), callerName);
+			}
+			return result;
+		}
+		public void Shutdown()
+		{
+			string callerName = "Shutdown";
+			this._pipeEventLog.LogInfo("Enter on pipe: " + this.GetQuotedPipeName(), callerName);
+			this._shutdown.Set();
+			this._namedPipeServer.Close();
+		}
+		public bool IsShutdown()
+		{
+			return this._shutdown.IsSet();
+		}
+		public bool Join(int timeoutMilliseconds)
+		{
+			string callerName = "Join";
+			bool result = true;
+			try
+			{
+				this._pipeEventLog.LogInfo("Waiting for thread to exit for pipe: " + this.GetQuotedPipeName(), callerName);
+				if (this._serverThread != null)
+				{
+					result = this._serverThread.Join(timeoutMilliseconds);
+				}
+			}
+			catch (ThreadStateException)
+			{
+				result = true;
+			}
+			return result;
+		}
+		public void WaitForShutdown(int timeoutMilliseconds)
+		{
+			string callerName = "WaitForShutdown";
+			if (timeoutMilliseconds > 0)
+			{
+				if (!this.Join(timeoutMilliseconds))
+				{
+					this._pipeEventLog.LogWarn("The pipe didn't shutdown gracefully. PipeName: " + this.GetPipeName(), callerName);
+					this.TerminateThreadIfAlive();
+				}
+			}
+			else
+			{
+				this._pipeEventLog.LogInfo("Forced to immediately terminate thread. PipeName: " + this.GetPipeName(), callerName);
+				this.TerminateThreadIfAlive();
+			}
+		}
+		public void TerminateThreadIfAlive()
+		{
+			string callerName = "TerminateThreadIfAlive";
+			if (this._serverThread != null && this._serverThread.IsAlive)
+			{
+				this._pipeEventLog.LogWarn("Aborting thread for the pipe: " + this._pipeName, callerName);
+				this._serverThread.Abort();
+			}
+		}
+		public string GetPipeName()
+		{
+			return this._pipeName;
+		}
+		public string GetQuotedPipeName()
+		{
+			return "\"" + this._pipeName + "\"";
+		}
+	}
+}
