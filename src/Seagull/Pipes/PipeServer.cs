@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
-using ZSmartCardToZXPWrapper;
 namespace Seagull.Pipes
 {
 	internal enum PipeMessageID
@@ -56,14 +55,19 @@ namespace Seagull.Pipes
 			this._pipeEventLog.LogInfo("Enter: Pipe: " + this.GetQuotedPipeName(), callerName);
 			try
 			{
-				PipeSecurity pipeSecurity = new PipeSecurity();
-				SecurityIdentifier identity = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
-				PipeAccessRights rights = PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize;
-				PipeAccessRule rule = new PipeAccessRule(identity, rights, AccessControlType.Allow);
-				pipeSecurity.AddAccessRule(rule);
-				PipeAccessRights pipeAccessRights = PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.Delete | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize;
-				PipeAccessRule rule2 = new PipeAccessRule(WindowsIdentity.GetCurrent().Name, pipeAccessRights, AccessControlType.Allow);
-				pipeSecurity.AddAccessRule(rule2);
+				// Mono refuses any PipeSecurity off Windows, so there the pipe gets none.
+				PipeSecurity pipeSecurity = null;
+				if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+				{
+					pipeSecurity = new PipeSecurity();
+					SecurityIdentifier identity = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
+					PipeAccessRights rights = PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize;
+					PipeAccessRule rule = new PipeAccessRule(identity, rights, AccessControlType.Allow);
+					pipeSecurity.AddAccessRule(rule);
+					PipeAccessRights pipeAccessRights = PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.Delete | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize;
+					PipeAccessRule rule2 = new PipeAccessRule(WindowsIdentity.GetCurrent().Name, pipeAccessRights, AccessControlType.Allow);
+					pipeSecurity.AddAccessRule(rule2);
+				}
 				this._namedPipeServer = new NamedPipeServerStream(this._pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 2048, 1024, pipeSecurity);
 			}
 			catch (SystemException ex)
@@ -148,7 +152,13 @@ namespace Seagull.Pipes
 			{
 				bool flag = true;
 				messageHeader.InvalidateHeader();
-				if (this.ReadFromPipe(ref array) == (long)array.Length)
+				int headerBytes = this.ReadFromPipe(ref array);
+				// Under Mono a hung-up client reads as 0 bytes while IsConnected stays true.
+				if (headerBytes == 0)
+				{
+					break;
+				}
+				if (headerBytes == (long)array.Length)
 				{
 					this.OnActivity();
 					messageHeader.SetFromRawBytes(array);
