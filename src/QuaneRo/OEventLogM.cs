@@ -57,6 +57,7 @@ namespace QuaneRo
                      _logMask.AsInt = (int) obj;
                   }
                }
+               zMaskRegKey.Close();
             }
             catch (Exception ex)
             {
@@ -162,6 +163,11 @@ namespace QuaneRo
                         {
                            bUseDebugger = true;
                         }
+                    }
+
+                    if (bUseDebugger)
+                    {
+                        Debugger.Log(0, null, rootMessageInput + Environment.NewLine);
                     }
 
                     if (PrepareToLog())
@@ -388,9 +394,8 @@ namespace QuaneRo
                LogEventWithCallerName(msg.ToString(), OEventLogMaskBit.Warnings, callerName);
 
                bool bDebuggerAttached = false;
-               // The loop runs 'seconds' times with a 500 ms sleep each. The total wait is about
-               // half the given number; for example, 20 waits about 10 s.
-               for (int i = 0; i < seconds; i++)
+               // The loop checks twice a second, with a 500 ms sleep each time, so 20 waits about 20 s.
+               for (int i = 0; i < seconds * 2; i++)
                {
                   // See if debugger attached. 
                   if (Debugger.IsAttached)

@@ -78,6 +78,17 @@ namespace ZSmartCardToZXP7.Managed.Tests
         }
 
         [Fact]
+        public void TheEncoderConnectsAgainAfterADisconnect()
+        {
+            ZebraSDK sdk = new ZebraSDK(new TaggedEventLog(Given.Log, "EncodeStepTests", 50));
+            Assert.True(sdk.ConnectToEncoder(0, "Reconnect", true));
+            Assert.True(sdk.Disconnect());
+            Assert.True(sdk.ConnectToEncoder(0, "Reconnect", true));
+            Assert.True(sdk.WriteEPC("ABCD"));
+            Assert.Equal("ABCD", Given.Tag("Reconnect")["bank1"]);
+        }
+
+        [Fact]
         public void AFailingStepStopsTheJob()
         {
             Assert.False(Run("Stop", "<write segment=\"1\" offset=\"0\" data=\"AAAA\"/><killtag password=\"12345678\"/>" +

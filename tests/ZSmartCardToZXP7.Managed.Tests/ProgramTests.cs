@@ -1,5 +1,10 @@
 using System.Diagnostics;
 using System.IO.Pipes;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Seagull.Pipes;
 using Xunit;
 using static Driver.Driver;
 
@@ -22,10 +27,46 @@ namespace ZSmartCardToZXP7.Managed.Tests
                 Assert.Equal("0 NoError", Send(pipe, "Encode", Given.Job("Job1", WriteEpc)));
                 Assert.Equal("ABCD", Given.Tag("Job1")["bank1"]);
                 Assert.Equal("200003 EncodingXMLSyntaxError", Send(pipe, "Encode", Given.Job("Job1", "<format/>")));
+                Assert.Equal("200003 EncodingXMLSyntaxError", Send(pipe, "Encode", "<zsdk_job><printer"));
+                Assert.Equal("200003 EncodingXMLSyntaxError", Send(pipe, "Encode", "<job/>"));
                 Assert.Equal("200002 ActionNotSupported", Send(pipe, "KeepAlive", ""));
                 Assert.Equal("0 NoError", Send(pipe, "EncodeAndShutdown", Given.Job("Job1", WriteEpc)));
                 Assert.True(program.WaitForExit(10000));
             }
+        }
+
+        [Fact]
+        public async Task APayloadIsReadWholeAndAnOversizedOneEndsTheChannel()
+        {
+            using (Process program = Given.StartProgram("Wire", "exec PROGRAM /n WirePipe"))
+            using (NamedPipeClientStream pipe = Given.Connect("WirePipe"))
+            {
+                byte[] payload = Encoding.UTF8.GetBytes(Given.Job("Wire", WriteEpc) + "\0");
+                pipe.Write(Header((uint)payload.Length), 0, 16);
+                pipe.Write(payload, 0, 10);
+                pipe.Flush();
+                Thread.Sleep(500);
+                pipe.Write(payload, 10, payload.Length - 10);
+                byte[] reply = new byte[16];
+                Task<int> read = pipe.ReadAsync(reply, 0, 16);
+                Assert.Same(read, await Task.WhenAny(read, Task.Delay(10000)));
+                Assert.Equal(new byte[4], reply.Skip(12));   // error code 0, NoError
+                Assert.Equal("ABCD", Given.Tag("Wire")["bank1"]);
+
+                pipe.Write(Header(uint.MaxValue), 0, 16);
+                Assert.Equal(0, pipe.Read(reply, 0, 16));
+                Assert.True(program.WaitForExit(10000));
+                Assert.Equal(0, program.ExitCode);
+            }
+        }
+
+        private static byte[] Header(uint payloadSize)
+        {
+            PipeMessageHeader header = new PipeMessageHeader();
+            header.IsValid = true;
+            header.MessageId = PipeMessageID.Encode;
+            header.PayloadSize = payloadSize;
+            return header.GetRawBytes();
         }
 
         [Fact]

@@ -41,6 +41,7 @@ namespace Seagull.Pipes
 		private AtomicFlag _shutdown;
 		private const int PIPE_IN_BUFFER_SIZE = 2048;
 		private const int PIPE_OUT_BUFFER_SIZE = 1024;
+		private const uint MAX_PAYLOAD_SIZE = 1024 * 1024;
 		protected abstract bool ParseIncomingMessage(PipeMessageHeader messageHeader, byte[] payloadBuffer, PipeMessageHeader replyMessageHeader);
 		protected PipeServer(SeagullLogInterface eventLog, string pipeName)
 		{
@@ -166,6 +167,11 @@ namespace Seagull.Pipes
 				if (messageHeader.IsValid)
 				{
 					uint payloadSize = messageHeader.PayloadSize;
+					if (payloadSize > MAX_PAYLOAD_SIZE)
+					{
+						this._pipeEventLog.LogError("Payload error on: " + this.GetQuotedPipeName() + ". Payload size " + payloadSize + " is too large", "ProcessMessages");
+						break;
+					}
 					if (payloadSize != 0u)
 					{
 						byte[] array2 = new byte[payloadSize];
@@ -232,7 +238,13 @@ namespace Seagull.Pipes
 			int result = 0;
 			try
 			{
-				result = this._namedPipeServer.Read(buffer, 0, buffer.Length);
+				// One Read may return part of a message, so read until the buffer is full or the client hangs up.
+				int count = 1;
+				while (result < buffer.Length && count > 0)
+				{
+					count = this._namedPipeServer.Read(buffer, result, buffer.Length - result);
+					result += count;
+				}
 			}
 			catch (ObjectDisposedException ex)
 			{

@@ -50,7 +50,8 @@ namespace ZSmartCardToZXP7.Managed
          catch (Exception ex)
          {
             _zOEventLogM.LogError("ZXPReader.ReaderFactory.GetM6eReader or _M6eReader.Connect():Exception  " + ex.ToString(), SourceInComment);
-            // Rethrown after logging, so the caller never gets a wrapper that failed to connect.
+            // Released and rethrown after logging, so the caller never gets a wrapper that failed to connect.
+            Dispose();
             throw ex;
          }
          try
@@ -62,6 +63,7 @@ namespace ZSmartCardToZXP7.Managed
          catch (Exception ex)
          {
             _zOEventLogM.LogError("_M6eReader.TagFactory.GetGen2Tag():Exception  " + ex.ToString(), SourceInComment);
+            Dispose();
             throw ex;
          }
       }

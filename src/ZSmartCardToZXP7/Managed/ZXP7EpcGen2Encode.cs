@@ -19,7 +19,7 @@ namespace ZSmartCardToZXP7.Managed
             _encodeLog = eventLog;
             // CreateSDKJobXmlDocument writes to _encodeLog, so the log must be assigned before
             // this call. Null, empty or malformed text leaves the document null, and then no step
-            // runs.
+            // runs and the job fails.
             _xmlSDKEncodingDoc = CreateSDKJobXmlDocument(xmlText);
             _zebraSDK = null;
         }
@@ -59,7 +59,7 @@ namespace ZSmartCardToZXP7.Managed
             const string FUNCTION_NAME = "ParseAndExecuteXML";
             _encodeLog.LogInfo("Enter", FUNCTION_NAME);
 
-            bool parsedAndExecutedOk = true;
+            bool parsedAndExecutedOk = false;
             // Each run gets a new SDK instance. Only a printer element calls ConnectToEncoder.
             _zebraSDK = new ZebraSDK(_encodeLog);
 
@@ -70,6 +70,7 @@ namespace ZSmartCardToZXP7.Managed
 
                 if (jobNode != null)
                 {
+                    parsedAndExecutedOk = true;
                     // Every child node is dispatched by name, so an XML comment arrives as
                     // "#comment" and is treated as an unknown element.
                     foreach (XmlNode nextElem in jobNode.ChildNodes)

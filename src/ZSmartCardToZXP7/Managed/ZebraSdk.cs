@@ -257,6 +257,8 @@ namespace ZSmartCardToZXP7.Managed
             // AddTag in ConnectToEncoder.
             _sdkLog.RemoveTag(PRINTER_NAME_TAG_POSITION);
 
+            IsConnectedToEncoder = false;
+
             return functionResult;
         }
         #endregion
