@@ -32,7 +32,7 @@ namespace Seagull.Pipes
 	abstract class PipeServer
 	{
 		public delegate void OnActivityDelegate();
-		public PipeServer.OnActivityDelegate OnActivity;
+		public OnActivityDelegate OnActivity;
 		private bool _connected;
 		public TaggedEventLog _pipeEventLog;
 		private string _pipeName;
@@ -52,7 +52,7 @@ namespace Seagull.Pipes
 		public bool CreateServerPipe()
 		{
 			string callerName = "CreateServerPipe";
-			bool flag = true;
+			bool pipeCreated = true;
 			this._pipeEventLog.LogInfo("Enter: Pipe: " + this.GetQuotedPipeName(), callerName);
 			try
 			{
@@ -62,26 +62,26 @@ namespace Seagull.Pipes
 				{
 					pipeSecurity = new PipeSecurity();
 					SecurityIdentifier identity = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
-					PipeAccessRights rights = PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize;
-					PipeAccessRule rule = new PipeAccessRule(identity, rights, AccessControlType.Allow);
-					pipeSecurity.AddAccessRule(rule);
-					PipeAccessRights pipeAccessRights = PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.Delete | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize;
-					PipeAccessRule rule2 = new PipeAccessRule(WindowsIdentity.GetCurrent().Name, pipeAccessRights, AccessControlType.Allow);
-					pipeSecurity.AddAccessRule(rule2);
+					PipeAccessRights authenticatedUserRights = PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize;
+					PipeAccessRule authenticatedUserRule = new PipeAccessRule(identity, authenticatedUserRights, AccessControlType.Allow);
+					pipeSecurity.AddAccessRule(authenticatedUserRule);
+					PipeAccessRights currentUserRights = PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.Delete | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize;
+					PipeAccessRule currentUserRule = new PipeAccessRule(WindowsIdentity.GetCurrent().Name, currentUserRights, AccessControlType.Allow);
+					pipeSecurity.AddAccessRule(currentUserRule);
 				}
-				this._namedPipeServer = new NamedPipeServerStream(this._pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 2048, 1024, pipeSecurity);
+				this._namedPipeServer = new NamedPipeServerStream(this._pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, PIPE_IN_BUFFER_SIZE, PIPE_OUT_BUFFER_SIZE, pipeSecurity);
 			}
 			catch (SystemException ex)
 			{
 				this._pipeEventLog.LogError("NamedPipeServerStream:Exception  " + ex.ToString(), callerName);
-				flag = false;
+				pipeCreated = false;
 			}
-			return flag;
+			return pipeCreated;
 		}
 		public bool StartProcessMessageThread()
 		{
 			bool result = true;
-			this._serverThread = new Thread(new ParameterizedThreadStart(PipeServer.PipeServerThreadProc));
+			this._serverThread = new Thread(PipeServerThreadProc);
 			if (!this.IsShutdown())
 			{
 				this._serverThread.Start(this);
@@ -95,11 +95,11 @@ namespace Seagull.Pipes
 		private void PipeServerRun()
 		{
 			string callerName = "PipeServerRun";
-			bool flag = false;
+			bool connected = false;
 			try
 			{
 				this._namedPipeServer.WaitForConnection();
-				flag = true;
+				connected = true;
 			}
 			catch (ObjectDisposedException ex)
 			{
@@ -109,36 +109,18 @@ namespace Seagull.Pipes
 				}
 				else
 				{
-					this._pipeEventLog.LogError(string.Concat(new string[]
-					{
-						"WaitForConnection:Exception on pipe: ",
-						this.GetQuotedPipeName(),
-						" Exception:",
-						ex.ToString()
-					}), callerName);
+					this._pipeEventLog.LogError("WaitForConnection:Exception on pipe: " + this.GetQuotedPipeName() + " Exception:" + ex.ToString(), callerName);
 				}
 			}
-			catch (IOException ex2)
+			catch (IOException ex)
 			{
-				this._pipeEventLog.LogError(string.Concat(new string[]
-				{
-					"WaitForConnection: Unable to connect due to IOException on pipe: ",
-					this.GetQuotedPipeName(),
-					" Exception:",
-					ex2.ToString()
-				}), callerName);
+				this._pipeEventLog.LogError("WaitForConnection: Unable to connect due to IOException on pipe: " + this.GetQuotedPipeName() + " Exception:" + ex.ToString(), callerName);
 			}
-			catch (SystemException ex3)
+			catch (SystemException ex)
 			{
-				this._pipeEventLog.LogError(string.Concat(new string[]
-				{
-					"WaitForConnection:Exception on pipe: ",
-					this.GetQuotedPipeName(),
-					" Exception:",
-					ex3.ToString()
-				}), callerName);
+				this._pipeEventLog.LogError("WaitForConnection:Exception on pipe: " + this.GetQuotedPipeName() + " Exception:" + ex.ToString(), callerName);
 			}
-			if (flag)
+			if (connected)
 			{
 				this.ProcessMessages();
 			}
@@ -148,64 +130,64 @@ namespace Seagull.Pipes
 		{
 			string callerName = "ProcessMessages";
 			PipeMessageHeader messageHeader = new PipeMessageHeader();
-			byte[] array = new byte[messageHeader.GetRequiredRawBufferLength()];
+			byte[] headerBuffer = new byte[messageHeader.GetRequiredRawBufferLength()];
 			while (!this.IsShutdown() && this._namedPipeServer.IsConnected)
 			{
-				bool flag = true;
+				bool continueMessageLoop = true;
 				messageHeader.InvalidateHeader();
-				int headerBytes = this.ReadFromPipe(ref array);
+				int headerBytes = this.ReadFromPipe(ref headerBuffer);
 				// Under Mono a hung-up client reads as 0 bytes while IsConnected stays true.
 				if (headerBytes == 0)
 				{
 					break;
 				}
-				if (headerBytes == (long)array.Length)
+				if (headerBytes == headerBuffer.Length)
 				{
 					this.OnActivity();
-					messageHeader.SetFromRawBytes(array);
+					messageHeader.SetFromRawBytes(headerBuffer);
 				}
 				if (messageHeader.IsValid)
 				{
 					uint payloadSize = messageHeader.PayloadSize;
 					if (payloadSize > MAX_PAYLOAD_SIZE)
 					{
-						this._pipeEventLog.LogError("Payload error on: " + this.GetQuotedPipeName() + ". Payload size " + payloadSize + " is too large", "ProcessMessages");
+						this._pipeEventLog.LogError("Payload error on: " + this.GetQuotedPipeName() + ". Payload size " + payloadSize + " is too large", callerName);
 						break;
 					}
-					if (payloadSize != 0u)
+					if (payloadSize != 0)
 					{
-						byte[] array2 = new byte[payloadSize];
-						if ((long)this.ReadFromPipe(ref array2) == (long)((ulong)payloadSize))
+						byte[] payloadBuffer = new byte[payloadSize];
+						if (this.ReadFromPipe(ref payloadBuffer) == payloadSize)
 						{
-							PipeMessageHeader pipeMessageHeader = new PipeMessageHeader();
-							pipeMessageHeader.IsValid = true;
+							PipeMessageHeader replyMessageHeader = new PipeMessageHeader();
+							replyMessageHeader.IsValid = true;
 							if (!this.IsShutdown())
 							{
-								flag = this.ParseIncomingMessage(messageHeader, array2, pipeMessageHeader);
+								continueMessageLoop = this.ParseIncomingMessage(messageHeader, payloadBuffer, replyMessageHeader);
 							}
 							if (!this.IsShutdown())
 							{
 								try
 								{
-									this._namedPipeServer.Write(pipeMessageHeader.GetRawBytes(), 0, pipeMessageHeader.GetRequiredRawBufferLength());
+									this._namedPipeServer.Write(replyMessageHeader.GetRawBytes(), 0, replyMessageHeader.GetRequiredRawBufferLength());
 								}
 								catch (ObjectDisposedException ex)
 								{
 									if (this.IsShutdown())
 									{
-										this._pipeEventLog.LogInfo("During Write of reply shutdown detected on pipe: " + this.GetQuotedPipeName() + " exiting.", "ProcessMessages");
+										this._pipeEventLog.LogInfo("During Write of reply shutdown detected on pipe: " + this.GetQuotedPipeName() + " exiting.", callerName);
 									}
 									else
 									{
-										this._pipeEventLog.LogError("Exception while writing reply message on pipe: " + this.GetQuotedPipeName() + " Exception:" + ex.ToString(), "ProcessMessages");
+										this._pipeEventLog.LogError("Exception while writing reply message on pipe: " + this.GetQuotedPipeName() + " Exception:" + ex.ToString(), callerName);
 									}
 								}
-								catch (IOException ex2)
+								catch (IOException ex)
 								{
-									this._pipeEventLog.LogWarn("Exception while writing reply message on pipe: " + this.GetQuotedPipeName() + "Exception:" + ex2.ToString(), "ProcessMessages");
+									this._pipeEventLog.LogWarn("Exception while writing reply message on pipe: " + this.GetQuotedPipeName() + "Exception:" + ex.ToString(), callerName);
 								}
 							}
-							if (!flag)
+							if (!continueMessageLoop)
 							{
 								this._namedPipeServer.Flush();
 								this.Shutdown();
@@ -213,23 +195,15 @@ namespace Seagull.Pipes
 						}
 						else if (!this.IsShutdown() && this._namedPipeServer.IsConnected)
 						{
-							this._pipeEventLog.LogError("Payload error on: " + this.GetQuotedPipeName() + ". No data received", "ProcessMessages");
+							this._pipeEventLog.LogError("Payload error on: " + this.GetQuotedPipeName() + ". No data received", callerName);
 						}
 					}
 				}
 			}
 			if (this._pipeEventLog.IsLogEnabled(OEventLogMaskBit.DetailInfo))
 			{
-				string message = string.Concat(new string[]
-				{
-					"Process Message loop stopped on: ",
-					this.GetQuotedPipeName(),
-					". IsShutdown: ",
-					this.IsShutdown() ? "True" : "False",
-					" IsConnected: ",
-					this._namedPipeServer.IsConnected ? "True" : "False"
-				});
-				this._pipeEventLog.LogInfo(message, "ProcessMessages");
+				this._pipeEventLog.LogInfo("Process Message loop stopped on: " + this.GetQuotedPipeName() + ". IsShutdown: " + (this.IsShutdown() ? "True" : "False") +
+				                           " IsConnected: " + (this._namedPipeServer.IsConnected ? "True" : "False"), callerName);
 			}
 		}
 		private int ReadFromPipe(ref byte[] buffer)
@@ -257,9 +231,9 @@ namespace Seagull.Pipes
 					this._pipeEventLog.LogError("Exception reading named pipe, on pipe: " + this.GetQuotedPipeName() + " Exception:" + ex.ToString(), callerName);
 				}
 			}
-			catch (SystemException ex2)
+			catch (SystemException ex)
 			{
-				this._pipeEventLog.LogError("Exception reading named pipe, on pipe: " + this.GetQuotedPipeName() + " Exception:" + ex2.ToString(), callerName);
+				this._pipeEventLog.LogError("Exception reading named pipe, on pipe: " + this.GetQuotedPipeName() + " Exception:" + ex.ToString(), callerName);
 			}
 			return result;
 		}
