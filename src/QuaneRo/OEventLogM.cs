@@ -34,7 +34,7 @@ namespace QuaneRo
       /// </summary>
       public void InitLogging(string logName, OEventLogMask defaultMask)
       {
-         string SourceInComment = "InitLogging";
+         string callerName = "InitLogging";
          lock(this)
          {
             _logName = logName;
@@ -63,7 +63,7 @@ namespace QuaneRo
             {
                // Goes through the mask just set, so this shows only if Warnings is enabled.
                // Monitor locks are reentrant, so logging while holding the lock does not deadlock.
-               this.LogWarn("OEventLogM.InitLogging exception: " + ex.ToString(), SourceInComment);
+               this.LogWarn("OEventLogM.InitLogging exception: " + ex.ToString(), callerName);
             }            
          }
       }
@@ -154,7 +154,6 @@ namespace QuaneRo
 
 
                     // Do the write - checking to see if debugger should be involved
-                    string rootMessageInput = message;
                     bool bUseDebugger = false;
 
                     if (!bUseDebugger)
@@ -167,7 +166,7 @@ namespace QuaneRo
 
                     if (bUseDebugger)
                     {
-                        Debugger.Log(0, null, rootMessageInput + Environment.NewLine);
+                        Debugger.Log(0, null, message + Environment.NewLine);
                     }
 
                     if (PrepareToLog())
@@ -213,7 +212,7 @@ namespace QuaneRo
                         Array.Copy(bytes, 0, extraData, 6 * sizeof(long), bytes.Length);
 
                         // For example, Warning gives event ID 512 and Error gives 768.
-                        int rootMessageData = MapEntryTypeToID(entryType);
+                        int eventId = MapEntryTypeToID(entryType);
 
                         // Do the actual write to the event log - with retry on odd write failures
                         bool zOopsLogFailed = false;
@@ -221,7 +220,7 @@ namespace QuaneRo
                         {
                             // Category 0, with the 56-byte extra data (7 × 8) attached to the
                             // record.
-                            _zEventLog.WriteEntry(rootMessageInput, entryType, rootMessageData, (short)0, extraData);
+                            _zEventLog.WriteEntry(message, entryType, eventId, 0, extraData);
                         }
                         catch (Exception)
                         {
@@ -234,7 +233,7 @@ namespace QuaneRo
                             // Only one retry; a second failure is dropped.
                             try
                             {
-                               _zEventLog.WriteEntry(rootMessageInput, entryType, rootMessageData, (short)0, extraData);
+                               _zEventLog.WriteEntry(message, entryType, eventId, 0, extraData);
                             }
                             catch (Exception)
                             {

@@ -18,7 +18,7 @@ namespace QuaneRo
       public OEventLogMask()
       {
          // Same value as SetDefault; keep the two in step.
-         _bits = 0xE0000000; // Turn the base log on by default
+         _bits = (uint)OEventLogMaskBit.Default; // Turn the base log on by default
       }
 
         /// <summary>
@@ -111,7 +111,7 @@ namespace QuaneRo
         /// </summary>
         public void SetDefault()
         {
-         _bits = 0xE0000000; 
+         _bits = (uint)OEventLogMaskBit.Default; 
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;       // For DllImport
-using System.Runtime.Remoting.Messaging;
 
 namespace QuaneRo
 {

@@ -193,18 +193,18 @@ namespace QuaneRo
                 }
 
                 // Now log the 'clean' message to the 'clean' base class where category is used to determine if this type of event is enabled
-                OEventLogM OEventLogM = (OEventLogM) _baseEventLog;
+                OEventLogM baseLog = (OEventLogM)_baseEventLog;
                 // IsBaseLog is true only for OEventLogM here, so the cast holds. The mask was
                 // already checked at the outermost layer, and LogRawEvent does not check it again.
-                OEventLogM.LogRawEvent(flattenedMessage, category);
+                baseLog.LogRawEvent(flattenedMessage, category);
             }
             else 
             {
                 // We happen to be a nested event so just pipe the current parameters to the next layer of nested event until we get to the base
-                TaggedEventLog NextTaggedLog = (TaggedEventLog)_baseEventLog;
+                TaggedEventLog nextTaggedLog = (TaggedEventLog)_baseEventLog;
                 // Passes the merged tags inward; each layer adds its own tags until the base log
                 // is reached.
-                NextTaggedLog.LogEvent(message, category, fullTags);
+                nextTaggedLog.LogEvent(message, category, fullTags);
             }
         }
     }

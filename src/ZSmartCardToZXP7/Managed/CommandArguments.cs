@@ -21,7 +21,7 @@ namespace ZSmartCardToZXP7.Managed
 
         private void Parse(string[] args)
         {
-            string SourceInComment = "Parse";
+            string callerName = "Parse";
             _pipeName = null;
             for (int i = 0; i < args.Length; i++)
             {
@@ -34,7 +34,7 @@ namespace ZSmartCardToZXP7.Managed
                     }
                     else
                     {
-                        Program.ZSDKEventLogM.LogError("CommandArguments: MissingFieldException value after /n for pipe name", SourceInComment);
+                        Program.ZSDKEventLogM.LogError("CommandArguments: MissingFieldException value after /n for pipe name", callerName);
                         HasCommandLineError = true;
                     }
                 }
@@ -51,7 +51,7 @@ namespace ZSmartCardToZXP7.Managed
                 // earlier error was.
                 if (String.IsNullOrEmpty(_pipeName))
                 {
-                    Program.ZSDKEventLogM.LogError("CommandArguments::Parse: Missing pipe name", SourceInComment);
+                    Program.ZSDKEventLogM.LogError("CommandArguments::Parse: Missing pipe name", callerName);
                     HasCommandLineError = true;
                 }
             }

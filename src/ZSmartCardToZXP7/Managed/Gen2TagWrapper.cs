@@ -5,7 +5,7 @@
 **
 ** Then to use it, call:
 **    OEventLogM MyZSDKEventLogM = new OEventLogM();
-**    string SourceInComment = "foo";
+**    string callerName = "foo";
 **    try
 **    {
 **       Gen2Tag MyGen2Tag = _Gen2TagWrapper.Gen2Tag;
@@ -13,7 +13,7 @@
 **    }catch(Exception)
 **    {
 **       result = 0;
-**       MyZSDKEventLogM.LogError("P.XXXXXX(): Exception code caught", SourceInComment);
+**       MyZSDKEventLogM.LogError("P.XXXXXX(): Exception code caught", callerName);
 **    }
  *******************************************************************************/
 using System;
@@ -31,38 +31,38 @@ namespace ZSmartCardToZXP7.Managed
    {
      private IM6eReader _M6eReader;
      public IGen2Tag Gen2Tag;
-     private SeagullLogInterface _zOEventLogM;
+     private SeagullLogInterface _eventLog;
 
       public Gen2TagWrapper(SeagullLogInterface eventLog, string printer)
       {
-         string SourceInComment = "Gen2TagWrapper ctor";
-         _zOEventLogM = eventLog;
+         string callerName = "Gen2TagWrapper ctor";
+         _eventLog = eventLog;
 
          // Open up a new Printer object given the type and location
          try
          {
-            _zOEventLogM.LogInfo("ZXPReader.ReaderFactory.GetM6eReader(), printer = " + printer, SourceInComment);
+            _eventLog.LogInfo("ZXPReader.ReaderFactory.GetM6eReader(), printer = " + printer, callerName);
             _M6eReader = ReaderFactory.GetM6eReader(printer);
-            _zOEventLogM.LogInfo("Calling _M6eReader.Connect()", SourceInComment);
+            _eventLog.LogInfo("Calling _M6eReader.Connect()", callerName);
             _M6eReader.Connect();
-            _zOEventLogM.LogInfo("_M6eReader.Connect() Returned", SourceInComment);
+            _eventLog.LogInfo("_M6eReader.Connect() Returned", callerName);
          }
          catch (Exception ex)
          {
-            _zOEventLogM.LogError("ZXPReader.ReaderFactory.GetM6eReader or _M6eReader.Connect():Exception  " + ex.ToString(), SourceInComment);
+            _eventLog.LogError("ZXPReader.ReaderFactory.GetM6eReader or _M6eReader.Connect():Exception  " + ex.ToString(), callerName);
             // Released and rethrown after logging, so the caller never gets a wrapper that failed to connect.
             Dispose();
             throw ex;
          }
          try
          {
-            _zOEventLogM.LogInfo("Calling _M6eReader.TagFactory.GetGen2Tag()", SourceInComment);
+            _eventLog.LogInfo("Calling _M6eReader.TagFactory.GetGen2Tag()", callerName);
             Gen2Tag = _M6eReader.TagFactory.GetGen2Tag();
-            _zOEventLogM.LogInfo("_M6eReader.TagFactory.GetGen2Tag() Returned", SourceInComment);
+            _eventLog.LogInfo("_M6eReader.TagFactory.GetGen2Tag() Returned", callerName);
          }
          catch (Exception ex)
          {
-            _zOEventLogM.LogError("_M6eReader.TagFactory.GetGen2Tag():Exception  " + ex.ToString(), SourceInComment);
+            _eventLog.LogError("_M6eReader.TagFactory.GetGen2Tag():Exception  " + ex.ToString(), callerName);
             Dispose();
             throw ex;
          }
@@ -70,21 +70,21 @@ namespace ZSmartCardToZXP7.Managed
 
       public void Dispose()
       {
-         string SourceInComment = "Gen2TagWrapper.Dispose";
+         string callerName = "Gen2TagWrapper.Dispose";
 
          try
          {
             // The tag is released before the reader it came from.
             if (Gen2Tag != null)                                 // _Gen2Tag was opened and is still valid... delete
             {
-               _zOEventLogM.LogInfo("Calling Gen2Tag.Dispose()", SourceInComment);
+               _eventLog.LogInfo("Calling Gen2Tag.Dispose()", callerName);
                Gen2Tag.Dispose();
                Gen2Tag = null;
             }
          }
          catch (Exception ex)
          {
-            _zOEventLogM.LogError("_Gen2Tag.Dispose():Exception " + ex.ToString(), SourceInComment);
+            _eventLog.LogError("_Gen2Tag.Dispose():Exception " + ex.ToString(), callerName);
             // Just eat the error
          }
 
@@ -94,14 +94,14 @@ namespace ZSmartCardToZXP7.Managed
             // released.
             if (_M6eReader != null)                        // _M6eReader was created and is still valid... delete
             {
-               _zOEventLogM.LogInfo("Calling _M6eReader.Dispose()", SourceInComment);
+               _eventLog.LogInfo("Calling _M6eReader.Dispose()", callerName);
                _M6eReader.Dispose();
                _M6eReader = null;
             }
          }
          catch (Exception ex)
          {
-            _zOEventLogM.LogError("_M6eReader.Dispose():Exception " + ex.ToString(), SourceInComment);
+            _eventLog.LogError("_M6eReader.Dispose():Exception " + ex.ToString(), callerName);
             // Just eat the error
          }
       }

@@ -37,11 +37,11 @@ namespace ZSmartCardToZXP7.Managed
 
         static void Main(string[] args)
         {
-            string SourceInComment = "Main";
+            string callerName = "Main";
             ZSDKEventLogM = new QuaneRo.OEventLogM();
             // A registry value, if present, replaces the Default mask.
             ZSDKEventLogM.InitLogging("Seagull ZSmartCardToZXP7.Managed", new QuaneRo.OEventLogMask(QuaneRo.OEventLogMaskBit.Default));
-            ZSDKEventLogM.LogInfo("ZSmartCardToZXP7.Managed Starting", SourceInComment);
+            ZSDKEventLogM.LogInfo("ZSmartCardToZXP7.Managed Starting", callerName);
 
             try
             {
@@ -53,7 +53,7 @@ namespace ZSmartCardToZXP7.Managed
                 // On a bad command line nothing starts, and the process still exits with code 0.
                 if (commandArguments.HasCommandLineError)
                 {
-                    ZSDKEventLogM.LogError("Main: Has command parameters error", SourceInComment);
+                    ZSDKEventLogM.LogError("Main: Has command parameters error", callerName);
                 }
                 else
                 {
@@ -98,19 +98,19 @@ namespace ZSmartCardToZXP7.Managed
                                     // Exchange read and cleared the flag in one step, so activity
                                     // after it is seen at the next check.
                                     inactivityCounter = 0;
-                                    ZSDKEventLogM.LogInfo("Reset idle timer due to activity", SourceInComment);
+                                    ZSDKEventLogM.LogInfo("Reset idle timer due to activity", callerName);
                                 }
                                 else
                                 {
                                     inactivityCounter++;
-                                    ZSDKEventLogM.LogInfo("Incremented idle time to: " + inactivityCounter, SourceInComment);
+                                    ZSDKEventLogM.LogInfo("Incremented idle time to: " + inactivityCounter, callerName);
 
                                     // Note: try to get new developers to notice that this will shut down the entire server if its not busy
                                     if (inactivityCounter >= IDLE_SHUTDOWN_MINUTES)
                                     {
                                         // For example, 15 silent checks in a row, about 15
                                         // minutes, reach this point.
-                                        ZSDKEventLogM.LogInfo("Detected process is Idle", SourceInComment);
+                                        ZSDKEventLogM.LogInfo("Detected process is Idle", callerName);
 
                                         // Make sure that no pipe has come in between the time we check for activity (above) and when we close ourselves (now)
                                         // This is important because we will be reliant on a new call to CreateServerPipe() to revive us and we don't want to start shutdown
@@ -120,14 +120,14 @@ namespace ZSmartCardToZXP7.Managed
                                         {
                                             g_ShutdownMutex.ReleaseMutex();
                                             inactivityCounter = 0;
-                                            ZSDKEventLogM.LogWarn("All pipes were idle for " + IDLE_SHUTDOWN_MINUTES + " minutes. But it isn't now. NOT shutting down and mutex released", SourceInComment);
+                                            ZSDKEventLogM.LogWarn("All pipes were idle for " + IDLE_SHUTDOWN_MINUTES + " minutes. But it isn't now. NOT shutting down and mutex released", callerName);
                                         }
                                         else
                                         {
                                             // The mutex stays held through shutdown and is
                                             // released after the waits below.
                                             g_ShutdownMutexHeld = true;      // We are committed to shutting down now, so call it out
-                                            ZSDKEventLogM.LogInfo("All pipes were idle for " + IDLE_SHUTDOWN_MINUTES + " minutes. Shutting down server", SourceInComment);
+                                            ZSDKEventLogM.LogInfo("All pipes were idle for " + IDLE_SHUTDOWN_MINUTES + " minutes. Shutting down server", callerName);
                                             terminateProcess = true;   // Break out of the while(!terminateProcess) loop
                                         }
                                     }
@@ -154,10 +154,10 @@ namespace ZSmartCardToZXP7.Managed
             catch (SystemException ex)
             {
                 // Only exceptions derived from SystemException are caught here.
-                ZSDKEventLogM.LogError("Unhandled Exception, Exiting EXE. Exception: " + ex.ToString(), SourceInComment);
+                ZSDKEventLogM.LogError("Unhandled Exception, Exiting EXE. Exception: " + ex.ToString(), callerName);
             }
 
-            ZSDKEventLogM.LogInfo("ZSmartCardToZXP7.Managed Exiting", SourceInComment);
+            ZSDKEventLogM.LogInfo("ZSmartCardToZXP7.Managed Exiting", callerName);
 
             // The exit code is always 0. Environment.Exit also ends any threads that are still
             // running.
@@ -167,8 +167,8 @@ namespace ZSmartCardToZXP7.Managed
 
         public static void ShutdownZSmartCardToZXP7Server()
         {
-            string SourceInComment = "ShutdownZSmartCardToZXP7Server";
-            ZSDKEventLogM.LogInfo("Enter", SourceInComment);
+            string callerName = "ShutdownZSmartCardToZXP7Server";
+            ZSDKEventLogM.LogInfo("Enter", callerName);
 
             // Signal the watchdog to stop monitoring
             if (g_WatchParent != null)
