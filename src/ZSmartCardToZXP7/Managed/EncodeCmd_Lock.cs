@@ -24,10 +24,10 @@ namespace ZSmartCardToZXP7.Managed
             if (!ZXP7EpcGen2Encode.GetStringAttribute(xmlNode, "password", out Password)) { IsCommandOK = false; }
 
             IsBlockPermaLock = false;
-            String isBlockPermaLock;
-            if (ZXP7EpcGen2Encode.GetStringAttribute(xmlNode, "block", out isBlockPermaLock))
+            String blockValue;
+            if (ZXP7EpcGen2Encode.GetStringAttribute(xmlNode, "block", out blockValue))
             {
-               if (isBlockPermaLock.Equals("yes", StringComparison.InvariantCultureIgnoreCase)) { IsBlockPermaLock = true; }
+               if (blockValue.Equals("yes", StringComparison.InvariantCultureIgnoreCase)) { IsBlockPermaLock = true; }
             }
             if (IsBlockPermaLock)
             {

@@ -10,7 +10,7 @@ namespace ZSmartCardToZXP7.Managed
    {
       public string PortAddress;
       public int PortType;
-      public bool ConnnectPerCard;
+      public bool ConnectPerCard;
 
       public bool Parse(XmlNode xmlNode)
       {
@@ -24,7 +24,7 @@ namespace ZSmartCardToZXP7.Managed
          if (!ZXP7EpcGen2Encode.GetInt32Attribute(xmlNode, "uhfEncodeMode_ReaderConnectPerCard", out enableOpenClose)) { IsCommandOK = false; }
          else
          {
-            ConnnectPerCard = (enableOpenClose != 0);
+            ConnectPerCard = (enableOpenClose != 0);
          }
          return IsCommandOK;
       }

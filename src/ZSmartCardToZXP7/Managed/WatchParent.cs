@@ -3,7 +3,6 @@ namespace ZSmartCardToZXP7.Managed
   using System.Linq;
   using System.Threading;
   using System.Diagnostics;
-  using Microsoft.Win32.SafeHandles;
 
   /// <summary>
   /// Spawns the parent wait thread, and wait for the process to exit
@@ -82,8 +81,6 @@ namespace ZSmartCardToZXP7.Managed
       _eventLog.LogInfo("Thread starting", FUNCTION_NAME);
 
       Process parent = QuaneRo.ParentProcessUtilities.GetParentProcess();
-      SafeWaitHandle parentHandle =
-          new SafeWaitHandle(parent.Handle, false);
 
       if (WaitHandle.WaitAny(new WaitHandle[] { _abortWatchParentEvent, new QuaneRo.ProcessWaitHandle(parent) }) == 1)
       {

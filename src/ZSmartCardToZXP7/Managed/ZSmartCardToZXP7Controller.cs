@@ -152,7 +152,7 @@ namespace ZSmartCardToZXP7.Managed
 
                 // If the shutdowns have taken longer than the max time we want to wait, the next call
                 // to WaitForShutdown will pass in a negative time which basically tells WaitForShutdown to not wait
-                int newMaxMillisecondsToWait = (int)(maxMillisecondsToWait - elapsedTime);
+                int newMaxMillisecondsToWait = maxMillisecondsToWait - elapsedTime;
 
                 keyValue.Value.WaitForShutdown(newMaxMillisecondsToWait);
 
@@ -166,7 +166,7 @@ namespace ZSmartCardToZXP7.Managed
             // Now that all dependent pipes are shut down - let's shut done the control loop
             int lastElapsedTime = (int)(TimeUtil.GetTickCount64() - startTime);
 
-            int lastMaxMillisecondsToWait = (int)(maxMillisecondsToWait - lastElapsedTime);
+            int lastMaxMillisecondsToWait = maxMillisecondsToWait - lastElapsedTime;
 
             WaitForShutdown(lastMaxMillisecondsToWait);
         }

@@ -60,9 +60,9 @@ namespace ZSmartCardToZXP7.Managed
 
                         if (XMLEncodedString.Length != 0)
                         {
-                            ZXP7EpcGen2Encode ezxp7EpcGen2Encode = new ZXP7EpcGen2Encode(
+                            ZXP7EpcGen2Encode zxp7EpcGen2Encode = new ZXP7EpcGen2Encode(
                                                                     _pipeEventLog, XMLEncodedString);
-                            if (ezxp7EpcGen2Encode != null)
+                            if (zxp7EpcGen2Encode != null)
                             {
                                 bool bResult = false;
 
@@ -80,7 +80,7 @@ namespace ZSmartCardToZXP7.Managed
                                 {
                                     _pipeEventLog.LogInfo("Aquired ZXP7 Encode Mutex", methodName);
 
-                                    bResult = ezxp7EpcGen2Encode.ParseAndExecuteXML();
+                                    bResult = zxp7EpcGen2Encode.ParseAndExecuteXML();
 
                                     _pipeEventLog.LogInfo("Releasing ZXP7 Encode Mutex", methodName);
                                 }

@@ -119,7 +119,7 @@ namespace ZSmartCardToZXP7.Managed
                     if (parsedAndExecutedSuccessfully)
                     {
                         parsedAndExecutedSuccessfully = _zebraSDK.ConnectToEncoder(printer.PortType, printer.PortAddress,
-                                                                                   printer.ConnnectPerCard);
+                                                                                   printer.ConnectPerCard);
                     }
                     else
                     {

@@ -463,7 +463,7 @@ namespace ZSmartCardToZXP7.Managed
                 uint startMemoryBank = 0;
                 if (startAddress > 0)
                 {
-                    startMemoryBank = (uint)startAddress / blockSize;
+                    startMemoryBank = startAddress / blockSize;
                 }
 
                 if (_readerConnectPerCard == true)
